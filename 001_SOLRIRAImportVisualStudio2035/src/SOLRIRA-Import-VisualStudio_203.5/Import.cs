@@ -43,6 +43,7 @@ namespace PelsaLia
                 {
                     files = Directory.GetFiles(dirPath, "*.sql", SearchOption.AllDirectories);
                 }
+                Array.Sort(files);
                 Console.WriteLine("..." + files.Length + " Files detected");
 
                 Console.WriteLine("Open Connection...");

@@ -38,6 +38,7 @@ namespace BrilaNor
                     files=Directory.GetFiles(dirPath, "DBUpgrade*.sql",SearchOption.AllDirectories);
                 else
                     files=Directory.GetFiles(dirPath, "DBUpgrade*.sql",SearchOption.TopDirectoryOnly);
+                Array.Sort(files);
                 Console.WriteLine("..."+files.Length+" Files detected");
                 Console.WriteLine("Open Connection...");
                 dbConn.Open();
