@@ -37,8 +37,9 @@ namespace Backend.Tests
             string dir = Directory.CreateTempSubdirectory().FullName;
             foreach (var (name, sql) in files)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name)));
-                File.WriteAllText(Path.Combine(dir, name), sql);
+                string path = Path.Combine(dir, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, sql);
             }
             return dir;
         }
