@@ -10,7 +10,7 @@ namespace Backend.Tests
 {
     public class ProgramTests
     {
-        const string ImportProgram = "SOLRIRA-Import-VisualStudio_203.5";
+        const string ImportProgram = "PelsaLia";
         const string UpgradeProgram = "BrilaNor";
         const string ConnString = "Driver={SQL Server Native Client 11.0};Server=localhost\\SOLRIRA;Database=SOLRIRA;Uid=importuser;Pwd=<password>;";
 
