@@ -88,7 +88,7 @@ namespace BrilaNor
                     #endregion
 
                     #region Datenbank Version Updaten
-                    sqlCmd = new OdbcCommand("update RHEinstellung set int=" + i + "" + " where id=20", dbConn, sqlTrans);
+                    sqlCmd = new OdbcCommand("update RHEinstellung set int=" + i + " where id=20", dbConn, sqlTrans);
                     sqlCmd.ExecuteNonQuery();
                     #endregion
 
